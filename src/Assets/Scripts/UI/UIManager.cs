@@ -70,6 +70,7 @@ public class UIManager : MonoBehaviour
         {
             Instance = this;
             LobbyManager.OnInstanceReady += OnLobbyManagerReady;
+            if (LobbyManager.Instance != null) OnLobbyManagerReady(LobbyManager.Instance); // a lobby manager kept from an earlier visit is not ready again
         }
     }
 
