@@ -76,7 +76,11 @@ public static class Program
             {
                 case "show": Console.Write("screen:\n" + Engine.Screen() + "\n"); break;
                 case "click": Click(rest); break;
-                case "type": Find<TMP_InputField>(name).text = value; Find<TMP_InputField>(name).ActivateInputField(); break;
+                case "type":
+                    TMP_InputField field = Find<TMP_InputField>(name);
+                    field.text = value;
+                    field.ActivateInputField();
+                    break;
                 case "slide":
                     float position = float.Parse(value, CultureInfo.InvariantCulture);
                     if (Find<Slider>(name) is Slider slider) slider.value = position; else Find<ScrollRect>(name).verticalNormalizedPosition = position;
