@@ -29,6 +29,7 @@ public static class Program
         string standIn = Environment.GetEnvironmentVariable("STANDIN_DIR") ?? Path.Combine(Path.GetTempPath(), "castconflict-steam");
         Application.persistentDataPath = Path.Combine(standIn, "players", name); // this player's machine
         SteamClient.Name = name; // signed in to Steam
+        SteamClient.Friends = args.Skip(1).ToArray(); // the names after it are its Steam friends
         SteamClient.Init(480);
 
         SceneManager.Register("MainMenuScene", BuildMainMenuScene);

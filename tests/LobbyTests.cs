@@ -1,6 +1,6 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 // the Steam lobby between players: create, join, friends, invite, teams, leave
@@ -26,8 +26,9 @@ public class LobbyTests : Game
         (Player host, _, string code) = Lobby();
         Player guest = Start("Guest");
         guest.Do("click playButton", "type codeInputField " + code.ToLower(), "type passwordInputField_Join 9999", "click joinLobbyButton");
-        Thread.Sleep(1000);
+        guest.Until("We have been disconnected from the server.");
         Assert.DoesNotContain("inLobbyPanel", guest.Screen());
+        Assert.DoesNotContain("\"1234\"", string.Concat(Directory.GetFiles(Path.Combine(StandIn, "lobbies")).Select(File.ReadAllText)));
 
         guest.Do("type passwordInputField_Join 1234", "click joinLobbyButton");
         string guestScreen = guest.Wait("\"Host\""), hostScreen = host.Wait("\"Guest\"");
@@ -45,9 +46,9 @@ public class LobbyTests : Game
     public void FriendsLobbyJoinsFromTheList()
     {
         (Player host, _, _) = Lobby();
-        Player guest = Start("Guest");
+        Player guest = Start("Guest Host");
         guest.Do("click playButton", "click refreshButton", "wait Host's Lobby", "click Host's Lobby");
-        Assert.Contains("\"Host\"", Under(guest.Wait("\"Host\""), "redTeamPanel"));
+        Assert.Contains("\"Host\"", Under(guest.Wait("PASS: 1234"), "redTeamPanel"));
         Assert.Contains("\"Guest\"", Under(host.Wait("\"Guest\""), "blueTeamPanel"));
     }
 
@@ -55,7 +56,7 @@ public class LobbyTests : Game
     public void InviteJoinsTheFriendsLobby()
     {
         (Player host, _, _) = Lobby();
-        Player guest = Start("Guest");
+        Player guest = Start("Guest Host");
         guest.Do("click playButton", "wait findLobbyPanel", "invite Host");
         Assert.Contains("\"Host\"", Under(guest.Wait("\"Host\""), "redTeamPanel"));
         Assert.Contains("\"Guest\"", Under(host.Wait("\"Guest\""), "blueTeamPanel"));

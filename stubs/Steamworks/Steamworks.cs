@@ -1,7 +1,7 @@
 // Stand-in for Facepunch.Steamworks and Steam's servers: one folder on this machine (the setting STANDIN_DIR, by default
 // a folder in the temp directory) holds who is online with which name and in which lobby, the lobbies with their data,
-// members and public flag, and the P2P packets, so that several players, each a process, meet there. Every other player
-// online is a friend. Results and callbacks reach the game in SteamClient.RunCallbacks. The microphone hears what the
+// members and public flag, and the P2P packets, so that several players, each a process, meet there. Two players are
+// friends when either names the other as a friend. Results and callbacks reach the game in SteamClient.RunCallbacks. The microphone hears what the
 // example gives it while recording is on; voice is "compressed" as UTF-8 and decompressed one 16-bit sample a character.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,7 @@ namespace Steamworks
         public override string ToString() => Value.ToString();
     }
 
-    internal class UserRecord { public string Name; public bool Online; public ulong Lobby; }
+    internal class UserRecord { public string Name; public string[] Friends = { }; public bool Online; public ulong Lobby; }
 
     internal class LobbyRecord
     {
@@ -98,13 +98,14 @@ namespace Steamworks
     public static class SteamClient
     {
         public static string Name { get; set; } // the account signed in to Steam on this machine: the example sets it
+        public static string[] Friends { get; set; } = { }; // the names of its friends: the example sets them
         public static SteamId SteamId { get; private set; }
         public static bool IsValid { get; private set; }
 
         public static void Init(uint appid, bool asyncCallbacks = true)
         {
             SteamId = 76561197960265728UL + (uint)Name.Aggregate(17, (hash, c) => hash * 31 + c) % 1000000000UL;
-            Server.Change<UserRecord>("users", SteamId, _ => new UserRecord { Name = Name, Online = true });
+            Server.Change<UserRecord>("users", SteamId, _ => new UserRecord { Name = Name, Friends = Friends, Online = true });
             IsValid = true;
         }
 
@@ -134,6 +135,7 @@ namespace Steamworks
         private UserRecord Record => Server.Read<UserRecord>("users", Id);
         public string Name => Record?.Name;
         public bool IsPlayingThisGame => Record?.Online == true;
+        public bool IsFriend => Record is UserRecord user && Id != SteamClient.SteamId && (user.Friends.Contains(SteamClient.Name) || SteamClient.Friends.Contains(user.Name));
         public FriendGameInfo? GameInfo => Record is { Online: true } user
             ? new FriendGameInfo { Lobby = user.Lobby != 0 ? new Lobby(user.Lobby) : (Lobby?)null } : (FriendGameInfo?)null;
 
@@ -169,7 +171,7 @@ namespace Steamworks
         public static event Action<Lobby, SteamId> OnGameLobbyJoinRequested;
 
         public static IEnumerable<Friend> GetFriends() =>
-            Server.All<UserRecord>("users").Where(u => u.Item1 != SteamClient.SteamId && u.Item2.Online).Select(u => new Friend(u.Item1));
+            Server.All<UserRecord>("users").Where(u => u.Item2.Online && new Friend(u.Item1).IsFriend).Select(u => new Friend(u.Item1));
 
         // a small image coloured by the id
         public static Task<Image?> GetLargeAvatarAsync(SteamId steamid)

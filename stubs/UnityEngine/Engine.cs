@@ -25,6 +25,13 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
 
         public static void Destroy(Object obj) => Engine.destroying.Add((GameObject)obj);
+
+        // after t seconds of frames; an object that is not a GameObject, such as a clip, just goes
+        public static async void Destroy(Object obj, float t)
+        {
+            await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(t));
+            if (obj is GameObject) Destroy(obj); else obj.destroyed = true;
+        }
         public static void DontDestroyOnLoad(Object target) => ((GameObject)target).kept = true;
 
         // a copy of a prefab, awoken before it is returned

@@ -28,9 +28,12 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         internal float[] samples;
+        private int frequency;
+
+        public float length => samples.Length / (float)frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = new float[lengthSamples] };
+            new AudioClip { name = name, samples = new float[lengthSamples], frequency = frequency };
 
         public bool SetData(float[] data, int offsetSamples)
         {

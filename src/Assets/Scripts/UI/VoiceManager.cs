@@ -67,5 +67,6 @@ public class VoiceManager : MonoBehaviour
         AudioClip clip = AudioClip.Create("Voice", samples.Length, 1, VOICE_SAMPLE_RATE, false);
         clip.SetData(samples, 0);
         voiceSource.PlayOneShot(clip);
+        Destroy(clip, clip.length); // free the clip once it has played
     }
 }

@@ -30,10 +30,12 @@ public class LobbyManager : NetworkBehaviour
 
     // for syncing, the host address is traded first for people to join
     // secondly, a lobby code is generated on the server and synced to all clients, it is a random 6 - letter string
-    // lastly, a password is inputted by the host and can be changed while in the lobby, it is synced to all clients
+    // lastly, a password is inputted by the host and can be changed while in the lobby, it is synced to all clients in the session
+    //  but kept off the public lobby data, a client sends the one typed to join by code when connecting and the server checks it
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
     private const string LobbyPasswordKey = "LobbyPassword";
+    private string lobbyPassword; // the password typed to create or join by code, or synced by the server
 
     // lobby settings
     private const int MAX_PLAYERS_PER_TEAM = 4;
@@ -170,6 +172,13 @@ public class LobbyManager : NetworkBehaviour
 
             // convert the payload bytes back into a ulong steam id
             steamId = BitConverter.ToUInt64(payload, 0);
+
+            // the rest of the payload is the password, only the host's steam friends may join without it
+            if (Encoding.UTF8.GetString(payload, 8, payload.Length - 8) != lobbyPassword && !new Friend(steamId).IsFriend)
+            {
+                response.Approved = false; // reject a wrong password
+                return;
+            }
         }
 
         // map this new net id to their real steam id for lookup later
@@ -187,6 +196,14 @@ public class LobbyManager : NetworkBehaviour
 
         Debug.Log($"[Server] Client {clientId} connected, adding to list.");
         AddPlayerToList(clientId);
+        SyncPasswordClientRpc(lobbyPassword); // the clients in the session, approved, get the password
+    }
+
+    [ClientRpc] // runs on every client, a friend who joined without the password learns it too
+    private void SyncPasswordClientRpc(string password)
+    {
+        lobbyPassword = password;
+        UIManager.Instance.UpdateLobbyInfoText(CurrentLobby.GetData(LobbyCodeKey), password); // update text display
     }
 
     // callback fired when a client disconnects
@@ -392,7 +409,7 @@ public class LobbyManager : NetworkBehaviour
         lobby.SetData(HostAddressKey, SteamClient.SteamId.ToString()); // host's steam id for peer-to-peer connection
         lobby.SetData(LobbyCodeKey, code);     // visible lobby code
 
-        lobby.SetData(LobbyPasswordKey, password);  // key password
+        lobbyPassword = password;  // key password, kept off the public lobby data
 
         lobby.SetPublic();                  // allow player to find lobby via public list, set to unlisted in the final game
 
@@ -412,8 +429,8 @@ public class LobbyManager : NetworkBehaviour
         // the host has the network manager component too so we need to distinguish!
         if (!networkManager.IsHost && !networkManager.IsClient)
         {
-            // sending my steam id into the payload connection data bytes
-            networkManager.NetworkConfig.ConnectionData = BitConverter.GetBytes(SteamClient.SteamId);
+            // sending my steam id and the typed password into the payload connection data bytes
+            networkManager.NetworkConfig.ConnectionData = BitConverter.GetBytes(SteamClient.SteamId).Concat(Encoding.UTF8.GetBytes(lobbyPassword ?? "")).ToArray();
 
             // if both their network session and their client is null, meaning they are not a host or a client already in the lobby
             FacepunchTransport transport = networkManager.GetComponent<FacepunchTransport>(); // get facepunch transport component of networkmanager
@@ -422,7 +439,7 @@ public class LobbyManager : NetworkBehaviour
         }
 
         UIManager.Instance.ShowInLobbyPanel();                                            // switch ui
-        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobby.GetData(LobbyPasswordKey)); // and update text display
+        UIManager.Instance.UpdateLobbyInfoText(lobby.GetData(LobbyCodeKey), lobbyPassword); // and update text display
     }
 
 
@@ -460,12 +477,9 @@ public class LobbyManager : NetworkBehaviour
 
             if (lobbies != null && lobbies.Length > 0)
             {
-                // if a lobby is found, verify password before joining
+                // if a lobby is found, join it, the password is sent when connecting and the server verifies it
                 Lobby lobbyToJoin = lobbies[0];
-                if (lobbyToJoin.GetData(LobbyPasswordKey) != password)
-                {
-                    return; // password mismatch
-                }
+                lobbyPassword = password;
                 await JoinLobby(lobbyToJoin);
             }
         }
