@@ -1,8 +1,9 @@
 // Stand-in for Facepunch.Steamworks and Steam's servers: one folder on this machine (the setting STANDIN_DIR, by default
 // a folder in the temp directory) holds who is online with which name and in which lobby, the lobbies with their data,
 // members and public flag, and the P2P packets, so that several players, each a process, meet there. Two players are
-// friends when either names the other as a friend. Results and callbacks reach the game in SteamClient.RunCallbacks. The microphone hears what the
-// example gives it while recording is on; voice is "compressed" as UTF-8 and decompressed one 16-bit sample a character.
+// friends when either names the other as a friend. Results and callbacks reach the game in SteamClient.RunCallbacks.
+// The microphone hears what the example gives it while recording is on; voice is "compressed" as UTF-8 and
+// decompressed one 16-bit sample a character.
 using System;
 using System.Collections.Generic;
 using System.IO;

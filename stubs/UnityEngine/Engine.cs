@@ -32,6 +32,7 @@ namespace UnityEngine
             await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(t));
             if (obj is GameObject) Destroy(obj); else obj.destroyed = true;
         }
+
         public static void DontDestroyOnLoad(Object target) => ((GameObject)target).kept = true;
 
         // a copy of a prefab, awoken before it is returned

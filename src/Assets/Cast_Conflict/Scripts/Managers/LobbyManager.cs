@@ -34,7 +34,6 @@ public class LobbyManager : NetworkBehaviour
     //  but kept off the public lobby data, a client sends the one typed to join by code when connecting and the server checks it
     private const string HostAddressKey = "HostAddress";
     private const string LobbyCodeKey = "LobbyCode";
-    private const string LobbyPasswordKey = "LobbyPassword";
     private string lobbyPassword; // the password typed to create or join by code, or synced by the server
 
     // lobby settings
