@@ -43,6 +43,8 @@ namespace Unity.Netcode
         private readonly Dictionary<ulong, ulong> clients = new Dictionary<ulong, ulong>(); // on the server: client id -> transport id
         private ulong nextClientId;
 
+        public const ulong ServerClientId = 0; // the host's own client id
+
         public static NetworkManager Singleton { get; private set; }
         public NetworkConfig NetworkConfig { get; } = new NetworkConfig();
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
@@ -61,8 +63,8 @@ namespace Unity.Netcode
         {
             Begin();
             IsServer = IsClient = true;
-            LocalClientId = 0;
-            if (Approve(0, NetworkConfig.ConnectionData)) OnClientConnectedCallback?.Invoke(0);
+            LocalClientId = ServerClientId;
+            if (Approve(ServerClientId, NetworkConfig.ConnectionData)) OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
 

@@ -144,7 +144,7 @@ public class UIManager : MonoBehaviour
         {
             Transform parent = (playerData.Team == Team.Red) ? redTeamPanel : blueTeamPanel;
             GameObject cardGO = Instantiate(playerCardPrefab, parent);
-            bool isHost = playerData.ClientId == 0; 
+            bool isHost = playerData.ClientId == NetworkManager.ServerClientId;
             cardGO.GetComponent<PlayerCard>().UpdateDisplay(playerData, isHost);
             playerCardInstances.Add(cardGO);
         }

@@ -211,7 +211,7 @@ public class LobbyManager : NetworkBehaviour
         if (IsServer) // server is handling deletions
         {
             // a client id of 0 means the host disconnected, so the entire lobby shuts down
-            if (clientId == 0)
+            if (clientId == NetworkManager.ServerClientId)
             {
                 Debug.Log($"[Server] Host disconnected. Shutting down.");
                 Shutdown();
