@@ -55,7 +55,7 @@ public class UIManager : MonoBehaviour
 
     private List<GameObject> playerCardInstances = new List<GameObject>();
     private List<GameObject> lobbyButtonInstances = new List<GameObject>();
-    private const int LOBBY_CODE_LENGTH = 6;
+    public const int LOBBY_CODE_LENGTH = 6;
     private const int LOBBY_PASS_LENGTH = 4;
     
     private bool isSubscribed = false;

@@ -526,9 +526,10 @@ public class LobbyManager : NetworkBehaviour
     // helper method to generate a string of 6 capitalized letters
     private string GenerateLobbyCode()
     {
+        const string letters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
         System.Random rnd = new System.Random();
         StringBuilder code = new StringBuilder();
-        for (int i = 0; i < 6; i++) code.Append("ABCDEFGHIJKLMNOPQRSTUVWXYZ"[rnd.Next("ABCDEFGHIJKLMNOPQRSTUVWXYZ".Length)]);
+        for (int i = 0; i < UIManager.LOBBY_CODE_LENGTH; i++) code.Append(letters[rnd.Next(letters.Length)]);
         return code.ToString();
     }
 }
