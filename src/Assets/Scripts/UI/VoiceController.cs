@@ -77,7 +77,7 @@ public class VoiceController : MonoBehaviour
             {
                 if (player.SteamId != SteamClient.SteamId)
                 {
-                    SteamNetworking.SendP2PPacket(player.SteamId, voiceData, nChannel: 0, sendType: P2PSend.Reliable);
+                    SteamNetworking.SendP2PPacket(player.SteamId, voiceData, nChannel: VoiceManager.VOICE_CHANNEL, sendType: P2PSend.Reliable);
                 }
             }
         }
@@ -91,7 +91,7 @@ public class VoiceController : MonoBehaviour
             {
                 if (player.Team == myTeam && player.SteamId != SteamClient.SteamId)
                 {
-                    SteamNetworking.SendP2PPacket(player.SteamId, voiceData, nChannel: 0, sendType: P2PSend.Reliable);
+                    SteamNetworking.SendP2PPacket(player.SteamId, voiceData, nChannel: VoiceManager.VOICE_CHANNEL, sendType: P2PSend.Reliable);
                 }
             }
         }

@@ -14,7 +14,7 @@ public class VoiceManager : MonoBehaviour
 
     [SerializeField] private AudioSource voiceSource; // the audio source that plays the received voice
 
-    private const int VOICE_CHANNEL = 0;      // the p2p channel the voice controller sends on
+    public const int VOICE_CHANNEL = 0;       // the p2p channel the voice controller sends on
     private const int VOICE_SAMPLE_RATE = 24000; // sample rate of the decompressed voice
 
     private HashSet<ulong> mutedPlayers = new HashSet<ulong>(); // steam ids of the players muted locally
