@@ -205,7 +205,7 @@ public class UIManager : MonoBehaviour
         
         LobbyManager.Instance.CreateLobby(password);
     }
-    private void OnJoinLobbyClicked() { string code = codeInputField.text.ToUpper(); string password = passwordInputField_Join.text; LobbyManager.Instance.JoinLobbyByCode(code, password); }
+    private void OnJoinLobbyClicked() { LobbyManager.Instance.JoinLobbyByCode(codeInputField.text.ToUpper(), passwordInputField_Join.text); }
     private void OnLeaveLobbyClicked() { LobbyManager.Instance.LeaveLobby(); }
     private void OnBackToMenuClicked()
     {
@@ -236,9 +236,7 @@ public class UIManager : MonoBehaviour
         // Exit if we don't have the lobby manager or its network manager.
         if (LobbyManager.Instance == null || LobbyManager.Instance.NetworkManager == null) return;
 
-        NetworkManager netManager = LobbyManager.Instance.NetworkManager;
-
-        bool isHost = netManager.IsHost;
+        bool isHost = LobbyManager.Instance.NetworkManager.IsHost;
         startGameButton.gameObject.SetActive(isHost);
 
         if (!isHost) return;

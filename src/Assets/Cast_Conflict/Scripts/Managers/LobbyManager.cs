@@ -477,9 +477,8 @@ public class LobbyManager : NetworkBehaviour
             if (lobbies != null && lobbies.Length > 0)
             {
                 // if a lobby is found, join it, the password is sent when connecting and the server verifies it
-                Lobby lobbyToJoin = lobbies[0];
                 lobbyPassword = password;
-                await JoinLobby(lobbyToJoin);
+                await JoinLobby(lobbies[0]);
             }
         }
         catch (Exception e)

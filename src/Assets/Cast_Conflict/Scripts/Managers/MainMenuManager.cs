@@ -42,8 +42,7 @@ public class MainMenuManager : MonoBehaviour
         // runtime panel creation
         if(settingsPanelPrefab != null)
         {
-            GameObject instance = Instantiate(settingsPanelPrefab, transform);
-            settingsPanelInstance = instance.GetComponent<SettingsPanelController>();
+            settingsPanelInstance = Instantiate(settingsPanelPrefab, transform).GetComponent<SettingsPanelController>();
             settingsPanelInstance.ClosePanel(); // only open when option is clicked
         }
     }
