@@ -24,13 +24,17 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (a is null || a.destroyed) && (b is null || b.destroyed);
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static void Destroy(Object obj) => Engine.destroying.Add((GameObject)obj);
+        // a GameObject goes at the end of the frame; an object that is not one, such as a clip, just goes
+        public static void Destroy(Object obj)
+        {
+            if (obj is GameObject gameObject) Engine.destroying.Add(gameObject); else obj.destroyed = true;
+        }
 
-        // after t seconds of frames; an object that is not a GameObject, such as a clip, just goes
+        // after t seconds of frames
         public static async void Destroy(Object obj, float t)
         {
             await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(t));
-            if (obj is GameObject) Destroy(obj); else obj.destroyed = true;
+            Destroy(obj);
         }
 
         public static void DontDestroyOnLoad(Object target) => ((GameObject)target).kept = true;
